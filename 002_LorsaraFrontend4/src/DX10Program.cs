@@ -1,5 +1,4 @@
 using System;
-using Lorsara.IO;
 using Frontend4;
 
 namespace Lorsara.Frontend4 {
@@ -10,6 +9,22 @@ namespace Lorsara.Frontend4 {
 		/// <summary>
 		/// Release runs through Dispose(true); finalization is then suppressed for this object.
 		/// </summary>
+		unsafe DX10Program(global::Frontend4.Program* program) {
+			_Program = program;
+		}
+
+		/// <summary>
+		/// Loads the effect file for the given shader stages; a missing file throws.
+		/// </summary>
+		public static unsafe DX10Program CreateFromFile(Device device, string fileName, Shaders shaders) {
+			return new DX10Program(global::Frontend4.Program.CreateFromFile(device._Device, fileName, (int)shaders));
+		}
+
+		protected virtual unsafe void Dispose(bool disposing) {
+			global::Frontend4.Program.Release(_Program);
+			_Program = null;
+		}
+
 		public void Dispose() {
 			Dispose(true);
 			GC.SuppressFinalize(this);

@@ -1,6 +1,5 @@
 using System;
 using Frontend4;
-using Lorsara.IO;
 
 namespace Lorsara.Frontend4 {
 	public partial class DepthStencilView : IDisposable {
@@ -13,6 +12,19 @@ namespace Lorsara.Frontend4 {
 		unsafe internal DepthStencilView(global::Frontend4.DepthStencilView * dsv)
 		{
 			this._DepthStencilView = dsv;
+		}
+
+		public unsafe System.Drawing.Size Size { get { return new System.Drawing.Size(_DepthStencilView->Width, _DepthStencilView->Height); } }
+		public unsafe int MultiSamples { get { return _DepthStencilView->MultiSamples; } }
+		public unsafe Format Format { get { return (Format)_DepthStencilView->Format; } }
+
+		public unsafe void Clear(float depth, byte stencil) {
+			global::Frontend4.DepthStencilView.Clear(_DepthStencilView, depth, stencil);
+		}
+
+		protected virtual unsafe void Dispose(bool disposing) {
+			global::Frontend4.DepthStencilView.Release(_DepthStencilView);
+			_DepthStencilView = null;
 		}
 
 		public void Dispose() {

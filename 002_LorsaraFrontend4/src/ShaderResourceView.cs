@@ -10,6 +10,11 @@ namespace Lorsara.Frontend4 {
 			this._ResourceView = srv;
 		}
 
+		protected virtual unsafe void Dispose(bool disposing) {
+			global::Frontend4.ShaderResourceView.Release(_ResourceView);
+			_ResourceView = null;
+		}
+
 		/// <summary>
 		/// Releases now, then tells the GC this object needs no finalizing.
 		/// </summary>

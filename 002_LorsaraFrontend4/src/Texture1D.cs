@@ -1,6 +1,5 @@
 using System;
 using Frontend4;
-using Lorsara.IO;
 
 namespace Lorsara.Frontend4 {
 	public partial class Texture1D : IDisposable {
@@ -10,6 +9,12 @@ namespace Lorsara.Frontend4 {
 		unsafe global::Frontend4.Texture1D* texture;
 		
 		ShaderResourceView defaultSrv;
+
+		protected virtual unsafe void Dispose(bool disposing) {
+			if (defaultSrv != null) defaultSrv.Dispose();
+			global::Frontend4.Texture1D.Release(texture);
+			texture = null;
+		}
 
 		public void Dispose() {
 			Dispose(true);

@@ -13,7 +13,7 @@ namespace Lorsara.Frontend4 {
         /// Format member must get a case, or every call with it throws. A plain Exception is
         /// thrown, so callers can only catch it as Exception.
         /// </summary>
-        public static uint SizeInBytes(Format fmt)
+        public static uint SizeInBytes(this Format fmt)
         {
             switch (fmt)
             {

@@ -160,6 +160,30 @@ namespace Lorsara.Frontend4
         Staging = 4,
     }
 
+    public struct Surface
+    {
+        public int Width;
+        public int Height;
+        public int Pitch;
+        public IntPtr Scan0;
+    }
+
+    public struct Rect
+    {
+        public int X;
+        public int Y;
+        public int Width;
+        public int Height;
+
+        public Rect(int x, int y, int width, int height)
+        {
+            X = x;
+            Y = y;
+            Width = width;
+            Height = height;
+        }
+    }
+
     public struct Volume
     {
         public int Width;

@@ -40,7 +40,7 @@ namespace Lorsara.Frontend4.Utils
 					Vector3[] points = new Vector3[mesh.VertexCount];
 			
 					fixed(byte *bytes = mesh.VertexBuffers[mesh.Layout[i].Buffer].Data) {
-						uint offset = mesh.Layout[i].Offset;
+						uint offset = (uint)mesh.Layout[i].Offset;
 						for (int k = 0; k < points.Length; k++) {
 							float *vb = (float*)(bytes + offset);
 							points[k] = new Vector3 (vb[0],vb[1],vb[2]);
