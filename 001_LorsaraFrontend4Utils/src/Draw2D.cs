@@ -27,14 +27,14 @@ namespace Lorsara.Frontend4.Utils
 
         /// <summary>
         /// Converts a pixel position to device coordinates: x=100 at a resolution of 800 gives
-        /// 100/800*2-1 = -0.75.
+        /// 100/800*2-1 = -0.75. A size converts without the offset: a width of 800 gives 2.
         /// </summary>
         public static void BlitPixels(this DrawOutput output, ShaderResourceView texture, float x, float y, float width, float height, float resolutionX, float resolutionY, float u, float v, float uw, float vh)
         {
             x = x / resolutionX * 2 - 1;
             y = y / resolutionY * 2 - 1;
-            width = width / resolutionX * 2 - 1;
-            height = height / resolutionY * 2 - 1;
+            width = width / resolutionX * 2;
+            height = height / resolutionY * 2;
 
             output.Blit(texture, x, y, width, height, u, v, uw, vh);
         }
@@ -44,7 +44,7 @@ namespace Lorsara.Frontend4.Utils
             SimpleDraw blitter;
             if (!customBlitters.TryGetValue(shader, out blitter))
             {
-                blitter = new SimpleDraw(PrimitiveType.TriangleStrip, shader, Shaders.VertexShader | Shaders.PixelShader);
+                blitter = new SimpleDraw(PrimitiveType.TriangleStrip, shader, Shaders.Vertex | Shaders.Pixel);
                 // A unit square made of two triangles with positions 0..1; the shader places it
                 // using PositionRect.
                 blitter.Add(2, "POSITION", 0,0, 1,0, 1,1, 0,0, 1,1, 0,1);
@@ -57,8 +57,8 @@ namespace Lorsara.Frontend4.Utils
 
                 // Standard alpha blending on render target 0.
                 blitter.DrawCall.BlendEnabled[0] = true;
-                blitter.DrawCall.BlendFuncSrc = Blend.SourceAlpha;
-                blitter.DrawCall.BlendFuncDst = Blend.InverseSourceAlpha;
+                blitter.DrawCall.BlendFuncSrc = Blend.SrcAlpha;
+                blitter.DrawCall.BlendFuncDst = Blend.OneMinusSrcAlpha;
                 blitter.DrawCall.BlendOp = BlendOp.Add;
                 customBlitters.Add(shader, blitter);
             }

@@ -48,9 +48,9 @@ namespace Lorsara.Frontend4.Utils
         {
             // Builds two blur levels at fixed sizes, each half the size of the one before, and the
             // shader blends them with the original by depth.
-            Framebuffer tmp1 = GaussianBlur(src, colorBufferIndex, Format.NormalizedMemberUByte4, 640, 480);
-            Framebuffer tmp2 = GaussianBlur(tmp1, 0, Format.NormalizedMemberUByte4, 320, 240);
-            Framebuffer dst = new Framebuffer(src.Width, src.Height, 1, Format.Unknown, Format.NormalizedMemberUByte4);
+            Framebuffer tmp1 = GaussianBlur(src, colorBufferIndex, Format.RGBA_8_8_8_8_UInt_Normalize, 640, 480);
+            Framebuffer tmp2 = GaussianBlur(tmp1, 0, Format.RGBA_8_8_8_8_UInt_Normalize, 320, 240);
+            Framebuffer dst = new Framebuffer(src.Width, src.Height, 1, Format.Unknown, Format.RGBA_8_8_8_8_UInt_Normalize);
             dst.Lock();
 
             SimpleDraw sd = Draw2D.GetBlitter("DOF.hlsl");

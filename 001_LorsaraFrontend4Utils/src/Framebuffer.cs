@@ -83,15 +83,15 @@ namespace Lorsara.Frontend4.Utils
                 // resource.
                 switch (format)
                 {
-                    case Format.D24_UNorm_S8_UInt:
-                        internalTexFormat = Format.R24G8_Typeless;
-                        srvResFormat = Format.D24_UNorm_S8_UInt;
-                        dsvResFormat = Format.R24_UNorm_X8_Typeless;
+                    case Format.DS_24_8_UInt_Normalize_UInt:
+                        internalTexFormat = Format.RG_24_8_Typeless;
+                        srvResFormat = Format.DS_24_8_UInt_Normalize_UInt;
+                        dsvResFormat = Format.RX_24_8_UInt_Normalize_Typeless;
                         break;
-                    case Format.D32_Float_S8X24_UInt:
-                        internalTexFormat = Format.R32G8X24_Typeless;
-                        srvResFormat = Format.D32_Float_S8X24_UInt;
-                        dsvResFormat = Format.R32_Float_X8X24_Typeless;
+                    case Format.DSX_32_8_24_Float_UInt_Typeless:
+                        internalTexFormat = Format.RGX_32_8_24_Typeless;
+                        srvResFormat = Format.DSX_32_8_24_Float_UInt_Typeless;
+                        dsvResFormat = Format.RXX_32_8_24_Float_Typeless;
                         break;
                     default:
                         throw new Exception("Framebuffer error: unsupported depthStencilFormat");

@@ -93,7 +93,7 @@ namespace Lorsara.Frontend4.Utils
 
                 // The texture is created while the bits are still locked, because the surfaces
                 // point into the locked memory through Scan0.
-                tex = new Texture2D(device, BindFlag.ShaderResource, Format.R8G8B8A8_UNorm, mipMapSurfaces.ToArray());
+                tex = new Texture2D(device, BindFlag.ShaderResource, Format.RGBA_8_8_8_8_UInt_Normalize, mipMapSurfaces.ToArray());
 
 
                 // Bitmaps are unlocked and disposed only after the texture has been created from
@@ -112,7 +112,7 @@ namespace Lorsara.Frontend4.Utils
 
         static Dictionary<string, Program> programs = new Dictionary<string, Program>();
 
-        public static Program GetProgram(string fileName, Shaders shaders = Shaders.VertexShader | Shaders.PixelShader)
+        public static Program GetProgram(string fileName, Shaders shaders = Shaders.Vertex | Shaders.Pixel)
         {
             Program prog;
 

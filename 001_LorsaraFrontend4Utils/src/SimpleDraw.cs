@@ -109,16 +109,16 @@ namespace Lorsara.Frontend4.Utils
                 switch (components)
                 {
                     case 1:
-                        attrib = new Attribute(Format.Float1, components);
+                        attrib = new Attribute(Format.R_32_Float, components);
                         break;
                     case 2:
-                        attrib = new Attribute(Format.Float2, components);
+                        attrib = new Attribute(Format.RG_32_32_Float, components);
                         break;
                     case 3:
-                        attrib = new Attribute(Format.Float3, components);
+                        attrib = new Attribute(Format.RGB_32_32_32_Float, components);
                         break;
                     case 4:
-                        attrib = new Attribute(Format.Float4, components);
+                        attrib = new Attribute(Format.RGBA_32_32_32_32_Float, components);
                         break;
                     default:
                         throw new Exception("attribute too big");
@@ -161,16 +161,16 @@ namespace Lorsara.Frontend4.Utils
                     switch (components)
                     {
                         case 1:
-                            attrib = new Attribute(Format.NormalizedMemberShort1, components);
+                            attrib = new Attribute(Format.R_16_Int_Normalize, components);
                             break;
                         case 2:
-                            attrib = new Attribute(Format.NormalizedMemberShort2, components);
+                            attrib = new Attribute(Format.RG_16_16_Int_Normalize, components);
                             break;
                         case 3:
-                            attrib = new Attribute(Format.NormalizedMemberShort3, components);
+                            attrib = new Attribute(Format.RGB_16_16_16_Int_Normalize, components);
                             break;
                         case 4:
-                            attrib = new Attribute(Format.NormalizedMemberShort4, components);
+                            attrib = new Attribute(Format.RGBA_16_16_16_16_Int_Normalize, components);
                             break;
                         default:
                             throw new Exception("attribute too big");
@@ -182,16 +182,16 @@ namespace Lorsara.Frontend4.Utils
                     switch (components)
                     {
                         case 1:
-                            attrib = new Attribute(Format.Short1, components);
+                            attrib = new Attribute(Format.R_16_Int, components);
                             break;
                         case 2:
-                            attrib = new Attribute(Format.Short2, components);
+                            attrib = new Attribute(Format.RG_16_16_Int, components);
                             break;
                         case 3:
-                            attrib = new Attribute(Format.Short3, components);
+                            attrib = new Attribute(Format.RGB_16_16_16_Int, components);
                             break;
                         case 4:
-                            attrib = new Attribute(Format.Short4, components);
+                            attrib = new Attribute(Format.RGBA_16_16_16_16_Int, components);
                             break;
                         default:
                             throw new Exception("attribute too big");
@@ -230,16 +230,16 @@ namespace Lorsara.Frontend4.Utils
                     switch (components)
                     {
                         case 1:
-                            attrib = new Attribute(Format.NormalizedMemberUShort1, components);
+                            attrib = new Attribute(Format.R_16_UInt_Normalize, components);
                             break;
                         case 2:
-                            attrib = new Attribute(Format.NormalizedMemberUShort2, components);
+                            attrib = new Attribute(Format.RG_16_16_UInt_Normalize, components);
                             break;
                         case 3:
-                            attrib = new Attribute(Format.NormalizedMemberUShort3, components);
+                            attrib = new Attribute(Format.RGB_16_16_16_UInt_Normalize, components);
                             break;
                         case 4:
-                            attrib = new Attribute(Format.NormalizedMemberUShort4, components);
+                            attrib = new Attribute(Format.RGBA_16_16_16_16_UInt_Normalize, components);
                             break;
                         default:
                             throw new Exception("attribute too big");
@@ -251,16 +251,16 @@ namespace Lorsara.Frontend4.Utils
                     switch (components)
                     {
                         case 1:
-                            attrib = new Attribute(Format.UShort1, components);
+                            attrib = new Attribute(Format.R_16_UInt, components);
                             break;
                         case 2:
-                            attrib = new Attribute(Format.UShort2, components);
+                            attrib = new Attribute(Format.RG_16_16_UInt, components);
                             break;
                         case 3:
-                            attrib = new Attribute(Format.UShort3, components);
+                            attrib = new Attribute(Format.RGB_16_16_16_UInt, components);
                             break;
                         case 4:
-                            attrib = new Attribute(Format.UShort4, components);
+                            attrib = new Attribute(Format.RGBA_16_16_16_16_UInt, components);
                             break;
                         default:
                             throw new Exception("attribute too big");
@@ -297,16 +297,16 @@ namespace Lorsara.Frontend4.Utils
                     switch (components)
                     {
                         case 1:
-                            attrib = new Attribute(Format.NormalizedMemberUByte1, components);
+                            attrib = new Attribute(Format.R_8_UInt_Normalize, components);
                             break;
                         case 2:
-                            attrib = new Attribute(Format.NormalizedMemberUByte2, components);
+                            attrib = new Attribute(Format.RG_8_8_UInt_Normalize, components);
                             break;
                         case 3:
-                            attrib = new Attribute(Format.NormalizedMemberUByte3, components);
+                            attrib = new Attribute(Format.RGB_8_8_8_UInt_Normalize, components);
                             break;
                         case 4:
-                            attrib = new Attribute(Format.NormalizedMemberUByte4, components);
+                            attrib = new Attribute(Format.RGBA_8_8_8_8_UInt_Normalize, components);
                             break;
                         default:
                             throw new Exception("attribute too big");
@@ -317,16 +317,16 @@ namespace Lorsara.Frontend4.Utils
                     switch (components)
                     {
                         case 1:
-                            attrib = new Attribute(Format.UByte1, components);
+                            attrib = new Attribute(Format.R_8_UInt, components);
                             break;
                         case 2:
-                            attrib = new Attribute(Format.UByte2, components);
+                            attrib = new Attribute(Format.RG_8_8_UInt, components);
                             break;
                         case 3:
-                            attrib = new Attribute(Format.UByte3, components);
+                            attrib = new Attribute(Format.RGB_8_8_8_UInt, components);
                             break;
                         case 4:
-                            attrib = new Attribute(Format.UByte4, components);
+                            attrib = new Attribute(Format.RGBA_8_8_8_8_UInt, components);
                             break;
                         default:
                             throw new Exception("attribute too big");
@@ -363,16 +363,16 @@ namespace Lorsara.Frontend4.Utils
                     switch (components)
                     {
                         case 1:
-                            attrib = new Attribute(Format.NormalizedMemberByte1, components);
+                            attrib = new Attribute(Format.R_8_Int_Normalize, components);
                             break;
                         case 2:
-                            attrib = new Attribute(Format.NormalizedMemberByte2, components);
+                            attrib = new Attribute(Format.RG_8_8_Int_Normalize, components);
                             break;
                         case 3:
-                            attrib = new Attribute(Format.NormalizedMemberByte3, components);
+                            attrib = new Attribute(Format.RGB_8_8_8_Int_Normalize, components);
                             break;
                         case 4:
-                            attrib = new Attribute(Format.NormalizedMemberByte4, components);
+                            attrib = new Attribute(Format.RGBA_8_8_8_8_Int_Normalize, components);
                             break;
                         default:
                             throw new Exception("attribute too big");
@@ -384,16 +384,16 @@ namespace Lorsara.Frontend4.Utils
                     switch (components)
                     {
                         case 1:
-                            attrib = new Attribute(Format.Byte1, components);
+                            attrib = new Attribute(Format.R_8_Int, components);
                             break;
                         case 2:
-                            attrib = new Attribute(Format.Byte2, components);
+                            attrib = new Attribute(Format.RG_8_8_Int, components);
                             break;
                         case 3:
-                            attrib = new Attribute(Format.Byte3, components);
+                            attrib = new Attribute(Format.RGB_8_8_8_Int, components);
                             break;
                         case 4:
-                            attrib = new Attribute(Format.Byte4, components);
+                            attrib = new Attribute(Format.RGBA_8_8_8_8_Int, components);
                             break;
                         default:
                             throw new Exception("attribute too big");
@@ -440,7 +440,7 @@ namespace Lorsara.Frontend4.Utils
                         // GetBuffer returns the whole internal array of the MemoryStream, which
                         // can be longer than what was written, so the device buffer may carry
                         // unused trailing bytes.
-                        vertices [key].Buffer = DeviceBuffer.CreateWithData (Resources.Device, BindFlag.VB, Usage.Static, (vertices [key].StreamWriter.BaseStream as MemoryStream).GetBuffer ());
+                        vertices [key].Buffer = DeviceBuffer.CreateWithData (Resources.Device, BindFlag.Vertex, Usage.Default, (vertices [key].StreamWriter.BaseStream as MemoryStream).GetBuffer ());
                         drawable.SetVertexBuffer (bufferIndex, vertices [key].Buffer, (int)vertices [key].Format.SizeInBytes ());
                         // Each semantic gets its own buffer slot. Its index is kept here and also
                         // passed to the layout above.

@@ -75,5 +75,10 @@ namespace Lorsara.Frontend4
         D_32_Float,
         DSX_32_8_24_Float_UInt_Typeless,
         DS_24_8_UInt_Normalize_UInt,
+        RGB_11_11_10_Float,
+        RG_24_8_Typeless,
+        RX_24_8_UInt_Normalize_Typeless,
+        RGX_32_8_24_Typeless,
+        RXX_32_8_24_Float_Typeless,
     }
 }

@@ -95,6 +95,14 @@ namespace Lorsara.Frontend4 {
 
                 // 24 depth bits plus 8 stencil bits pack into 4 bytes.
                 case Format.DS_24_8_UInt_Normalize_UInt: return 4;
+
+                // Packed and typeless depth formats: 11 + 11 + 10 and 24 + 8 bits fill 4 bytes,
+                // 32 + 8 + 24 bits fill 8.
+                case Format.RGB_11_11_10_Float: return 4;
+                case Format.RG_24_8_Typeless: return 4;
+                case Format.RX_24_8_UInt_Normalize_Typeless: return 4;
+                case Format.RGX_32_8_24_Typeless: return 4 + 4;
+                case Format.RXX_32_8_24_Float_Typeless: return 4 + 4;
                 default: throw new Exception("Invalid format enum");
             }
         }

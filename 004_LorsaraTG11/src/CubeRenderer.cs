@@ -115,8 +115,8 @@ namespace Lorsara.TG11
 		/// </summary>
 		public void InvalidateLights()
 		{
-			lightFlares.Update("POSITION", LightCount, LightPositions);
-			lightFlares.Update("COLOR_SIZE", LightCount, LightColorSizes);
+			lightFlares.Update("POSITION", LightCount * 3, LightPositions);
+			lightFlares.Update("COLOR_SIZE", LightCount * 4, LightColorSizes);
 		}
 
 		/// <summary>
@@ -144,7 +144,7 @@ namespace Lorsara.TG11
 			cubesAOV.DrawCall.BlendFuncSrc = Blend.One;
 			cubesAOV.DrawCall.BlendFuncDst = Blend.One;
 			cubesAOV.DrawCall.BlendOpRGB = BlendOp.Add;
-			cubesAOV.DrawCall.BlendOpAlpha = BlendOp.Maximum;
+			cubesAOV.DrawCall.BlendOpAlpha = BlendOp.Max;
 			cubesAOV.DrawCall.CullFace = PolygonFace.None;
 
 			InvalidateCubes();
@@ -200,7 +200,7 @@ namespace Lorsara.TG11
 			double time = Time * a;
 
 			// The sky and backdrop go first, so later passes composite over them.
-			var g = Framebuffer.Lock(depthBuffer, new Format[]{ Format.R11G11B10_Float });
+			var g = Framebuffer.Lock(depthBuffer, new Format[]{ Format.RGB_11_11_10_Float });
 			skybox.Draw(g.DrawOutput);
 			
 			var draw = Draw2D.GetBlitter("BgBlit.hlsl");
@@ -217,7 +217,7 @@ namespace Lorsara.TG11
 
 			// Targets: colour, view-space normal, depth. Depth is cleared to 1, so empty pixels
 			// read as far away.
-			var deferred = Framebuffer.Lock(depthBuffer, new Format[]{ Format.R11G11B10_Float, Format.R8G8B8A8_Snorm, Format.R32_Float });
+			var deferred = Framebuffer.Lock(depthBuffer, new Format[]{ Format.RGB_11_11_10_Float, Format.RGBA_8_8_8_8_Int_Normalize, Format.R_32_Float });
 			deferred.ColorBuffers[0].RenderTargetView.Clear(new Color4(0,0,0,0));
 			deferred.ColorBuffers[1].RenderTargetView.Clear(new Color4(0,0,0,0));
 			deferred.ColorBuffers[2].RenderTargetView.Clear(new Color4(1,0,0,0));
@@ -227,7 +227,7 @@ namespace Lorsara.TG11
 			
 			// Occlusion runs at a third of the resolution to save fill rate; it has no depth
 			// buffer and reads depth from the deferred targets.
-			var aov = Framebuffer.Lock(Demo.Resolution.Width / 3, Demo.Resolution.Height / 3, 1, Format.Unknown, new Format[]{ Format.R8G8B8A8_Unorm });
+			var aov = Framebuffer.Lock(Demo.Resolution.Width / 3, Demo.Resolution.Height / 3, 1, Format.Unknown, new Format[]{ Format.RGBA_8_8_8_8_UInt_Normalize });
 			aov.ColorBuffers[0].RenderTargetView.Clear(new Color4(0,0,0,0));
 			
 			// Frustum corner offsets let the shader rebuild each pixel's view ray from screen
@@ -242,7 +242,7 @@ namespace Lorsara.TG11
 			
 			drawIt(cubesAOV.DrawCall, aov.DrawOutput, time);
 
-			var lit = Framebuffer.Lock(depthBuffer, new Format[]{ Format.R11G11B10_Float });
+			var lit = Framebuffer.Lock(depthBuffer, new Format[]{ Format.RGB_11_11_10_Float });
 			lit.ColorBuffers[0].RenderTargetView.Clear(new Color4(0,0,0,0));
 
 			// Front faces are culled, so a light still draws when the camera is inside its sphere;
@@ -301,7 +301,7 @@ namespace Lorsara.TG11
 			// Depth of field reads depth from deferred target 2; the glow is a blur of the
 			// depth-of-field result at a fixed 320x180.
 			var dof = Filters.DepthOfField(g, 0, deferred, 2, Demo.GetFloat("FocusDepth"), Demo.GetFloat("FocusFallOff"));
-			var glow = Filters.GaussianBlur(dof, 0, Format.R11G11B10_Float, 320, 180);
+			var glow = Filters.GaussianBlur(dof, 0, Format.RGB_11_11_10_Float, 320, 180);
 			
 			var q = Draw2D.GetBlitter("postproc.hlsl");
 			var q_dc = q.DrawCall;

@@ -3,6 +3,7 @@ using System.Linq;
 namespace Lorsara.TG11
 {
 	using System.Collections.Generic;
+	using Frontend4;
 	using Frontend4.Utils;
 	using Frontend4.VecMath;
 

@@ -9,7 +9,7 @@ namespace Lorsara.TG11
         /// A full-screen-style test quad built from two triangles; its texture is fetched again in
         /// Draw.
         /// </summary>
-        public SimpleDraw sd = new SimpleDraw(PrimitiveType.TriangleList, "data/test.hlsl", Shaders.AllShaders);
+        public SimpleDraw sd = new SimpleDraw(PrimitiveType.Triangles, "data/test.hlsl", Shaders.VertexGeometryPixel);
         public JallaPart()
         {
             sd.Add(2, "POSITION", new float[]

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Windows.Forms;
 using Lorsara.Frontend4;
 using VM = Lorsara.Frontend4.VecMath;
+using VecMath = Lorsara.Frontend4.VecMath;
 using U = Lorsara.Frontend4.Utils;
 using Lorsara.Frontend4.Utils;
 using DotRocket;

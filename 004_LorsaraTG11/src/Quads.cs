@@ -1,5 +1,6 @@
 using Lorsara.Frontend4;
 using Lorsara.Frontend4.Utils;
+using VecMath = Lorsara.Frontend4.VecMath;
 
 namespace Lorsara.TG11
 {
@@ -22,7 +23,7 @@ namespace Lorsara.TG11
         };
         public Quads()
         {
-            SimpleDraw sd = new SimpleDraw(PrimitiveType.TriangleList, "quads.hlsl", Shaders.AllShaders);
+            SimpleDraw sd = new SimpleDraw(PrimitiveType.Triangles, "quads.hlsl", Shaders.VertexGeometryPixel);
             sd.Add(2, "TEXCOORD", new float[]
             {
                 0.0f, 0.0f,

@@ -19,13 +19,13 @@ namespace Lorsara.TG11 {
 
 
 		public Skybox() {
-			dc.CullFace = Lorsara.Frontend4.PolygonFace.FrontFace;
+			dc.CullFace = Lorsara.Frontend4.PolygonFace.Front;
 			dc.DepthTestEnabled = false;
 		}
 
 		public override void Draw(DrawOutput output) {
 			// Time builds up locally from frame deltas and goes into the Time shader input.
-			t += Part.DeltaTimeFloat;
+			t += DeltaTimeFloat;
 
 			dc.Set("CameraPosition", Demo.Camera.Position);
 			dc.Set("ViewProj", Demo.Camera.ViewProjection);

@@ -2,6 +2,7 @@ using System.Linq;
 
 namespace Lorsara.TG11
 {
+	using Frontend4;
 	using Frontend4.Utils;
 	using Frontend4.VecMath;
 

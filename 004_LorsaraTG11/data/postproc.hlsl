@@ -1,0 +1,1 @@
+// Placeholder: the stand-in renderer runs no shader.
