@@ -37,9 +37,13 @@ namespace Lorsara.Frontend4.VecMath
         }
 
         /// <summary>
-        /// A zero vector has no direction and comes back as NaN components.
+        /// A zero vector has no direction and comes back as zero.
         /// </summary>
-        public static Vector3 Normalize(Vector3 v) { return v * (1.0f / v.Length()); }
+        public static Vector3 Normalize(Vector3 v)
+        {
+            float length = v.Length();
+            return length > 0 ? v * (1.0f / length) : v;
+        }
 
         public static Vector3 Min(Vector3 a, Vector3 b) { return new Vector3(Math.Min(a.X, b.X), Math.Min(a.Y, b.Y), Math.Min(a.Z, b.Z)); }
         public static Vector3 Max(Vector3 a, Vector3 b) { return new Vector3(Math.Max(a.X, b.X), Math.Max(a.Y, b.Y), Math.Max(a.Z, b.Z)); }
