@@ -27,7 +27,7 @@ namespace Lorsara.Frontend4.VecMath
 
         public override bool Equals(object obj) { return obj is Vector3 && this == (Vector3)obj; }
         public override int GetHashCode() { return X.GetHashCode() ^ Y.GetHashCode() * 397 ^ Z.GetHashCode() * 7919; }
-        public override string ToString() { return "(" + X + ", " + Y + ", " + Z + ")"; }
+        public override string ToString() { return "(" + X.ToString("0.###") + ", " + Y.ToString("0.###") + ", " + Z.ToString("0.###") + ")"; }
 
         public static float Dot(Vector3 a, Vector3 b) { return a.X * b.X + a.Y * b.Y + a.Z * b.Z; }
 
