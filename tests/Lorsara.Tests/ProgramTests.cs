@@ -50,6 +50,9 @@ namespace Lorsara.Tests
 			var p = DrawAt<TwistBox>(1, 40);
 			Assert.Equal(14833, p.CubeCount);
 			Assert.Equal(CubeRenderer.MaxLightCount, p.LightCount);
+			// Every light's position and colour reach the flares.
+			var flares = (SimpleDraw)typeof(CubeRenderer).GetField("lightFlares", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(p);
+			Assert.Equal(p.LightCount, flares.DrawCall.VertexCount);
 			double angle = Demo.Time * Demo.GetFloat("TwistSpeed");
 			Near((float)Math.Sin(angle * 0.13) * 170f, p.LightPositions[0]);
 		}
