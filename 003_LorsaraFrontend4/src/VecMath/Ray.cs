@@ -19,23 +19,21 @@ namespace Lorsara.Frontend4.VecMath
         public bool Intersects(ref BoundingBox box)
         {
             float near = 0, far = float.MaxValue;
-            var p = new[] { Position.X, Position.Y, Position.Z };
-            var d = new[] { Direction.X, Direction.Y, Direction.Z };
-            var min = new[] { box.Minimum.X, box.Minimum.Y, box.Minimum.Z };
-            var max = new[] { box.Maximum.X, box.Maximum.Y, box.Maximum.Z };
-            for (int i = 0; i < 3; i++)
-            {
-                if (d[i] == 0)
-                {
-                    if (p[i] < min[i] || p[i] > max[i]) return false;
-                    continue;
-                }
-                float t1 = (min[i] - p[i]) / d[i], t2 = (max[i] - p[i]) / d[i];
-                near = Math.Max(near, Math.Min(t1, t2));
-                far = Math.Min(far, Math.Max(t1, t2));
-                if (near > far) return false;
-            }
-            return true;
+            return Slab(Position.X, Direction.X, box.Minimum.X, box.Maximum.X, ref near, ref far)
+                && Slab(Position.Y, Direction.Y, box.Minimum.Y, box.Maximum.Y, ref near, ref far)
+                && Slab(Position.Z, Direction.Z, box.Minimum.Z, box.Maximum.Z, ref near, ref far);
+        }
+
+        /// <summary>
+        /// Narrows near..far to where the ray lies between min and max on one axis; false when empty.
+        /// </summary>
+        static bool Slab(float p, float d, float min, float max, ref float near, ref float far)
+        {
+            if (d == 0) return p >= min && p <= max;
+            float t1 = (min - p) / d, t2 = (max - p) / d;
+            near = Math.Max(near, Math.Min(t1, t2));
+            far = Math.Min(far, Math.Max(t1, t2));
+            return near <= far;
         }
 
         /// <summary>
