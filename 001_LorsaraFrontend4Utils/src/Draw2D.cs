@@ -44,7 +44,7 @@ namespace Lorsara.Frontend4.Utils
             SimpleDraw blitter;
             if (!customBlitters.TryGetValue(shader, out blitter))
             {
-                blitter = new SimpleDraw(PrimitiveType.TriangleStrip, shader, Shaders.Vertex | Shaders.Pixel);
+                blitter = new SimpleDraw(PrimitiveType.Triangles, shader, Shaders.Vertex | Shaders.Pixel);
                 // A unit square made of two triangles with positions 0..1; the shader places it
                 // using PositionRect.
                 blitter.Add(2, "POSITION", 0,0, 1,0, 1,1, 0,0, 1,1, 0,1);

@@ -236,7 +236,7 @@ namespace Lorsara.Frontend4.Utils
         public List<DepthBuffer> allDepthBuffers = new List<DepthBuffer>();
 
         /// <summary>
-        /// Sets are added and reused but never removed.
+        /// Sets are added and reused, and dropped only when free once there are more than 100.
         /// </summary>
         static List<BufferSet> bufferSets = new List<BufferSet>();
         public BufferSet[] BufferSets { get { return bufferSets.ToArray(); } }
@@ -345,7 +345,7 @@ namespace Lorsara.Frontend4.Utils
 
         /// <summary>
         /// Locking twice throws. It first tries to reuse an existing set that matches in size,
-        /// buffer count, formats, sample count and required buffers, and whose non-required color
+        /// buffer count, formats, sample count and required buffers, and whose non-required
         /// buffers are free. Otherwise it builds a new set.
         /// </summary>
         public void Lock()
@@ -357,11 +357,12 @@ namespace Lorsara.Frontend4.Utils
                 if (set.Width == Width && set.Height == Height && ColorBufferFormats.Length == set.ColorBuffers.Length)
                 {
 
-                    if (set.DepthBuffer == null || DepthStencilFormat == set.DepthBuffer.Format)
+                    if ((set.DepthBuffer == null ? Format.Unknown : set.DepthBuffer.Format) == DepthStencilFormat)
                     {
                         if (MultiSamples == set.MultiSamples)
                         {
-                            if (RequiredDepthBuffer == null || RequiredDepthBuffer == set.DepthBuffer)
+                            // A depth buffer that is not required must be free, as non-required color buffers are.
+                            if (RequiredDepthBuffer == set.DepthBuffer || (RequiredDepthBuffer == null && set.DepthBuffer.LockCount == 0))
                             {
                                 var fit = true;
                                 for (int i = 0; i < RequiredColorBuffers.Length; i++)
@@ -402,6 +403,7 @@ namespace Lorsara.Frontend4.Utils
                     if (RequiredColorBuffers[i] != null)
                     {
                         colorBuffers[i] = RequiredColorBuffers[i];
+                        colorBuffers[i].LockCount++;
                     }
                     else
                     {
@@ -450,13 +452,24 @@ namespace Lorsara.Frontend4.Utils
                     }
                     depthBuffer.LockCount++;
                 }
+                else if (depthBuffer != null)
+                {
+                    // Required buffers gain their lock too, as ReleaseLock takes one from every buffer of the set.
+                    depthBuffer.LockCount++;
+                }
 
                 bufferSet = new BufferSet(Width, Height, depthBuffer, colorBuffers);
                 bufferSets.Add(bufferSet);
 
-                // The limit of 100 sets catches locks that are never released. The new set is
-                // already stored when this throws.
-                if (bufferSets.Count > 100) throw new Exception("Too many Framebuffer buffer sets (did you forget to unlock something?)");
+                // The limit of 100 sets catches locks that are never released: past it, sets whose
+                // buffers are all free are dropped, and if it still holds, this one is unlocked
+                // (it stays stored) before the throw.
+                if (bufferSets.Count > 100) bufferSets.RemoveAll(s => Array.TrueForAll(s.ColorBuffers, c => c.LockCount == 0) && (s.DepthBuffer == null || s.DepthBuffer.LockCount == 0));
+                if (bufferSets.Count > 100)
+                {
+                    Unlock();
+                    throw new Exception("Too many Framebuffer buffer sets (did you forget to unlock something?)");
+                }
             }
         }
 

@@ -135,7 +135,7 @@ namespace Lorsara.Frontend4.Utils
 
             // Counts whole vertices only. A partial vertex is still written to the stream, which
             // shifts every later vertex of this attribute.
-            attrib.VertexCount += values.Length / components;
+            attrib.VertexCount += values.Length / attrib.Components;
         }
 
         public void AddShorts(string semantic, bool normalize, params short[] values)
@@ -208,7 +208,7 @@ namespace Lorsara.Frontend4.Utils
 
             // Same rule as for floats: integer division, so a trailing partial vertex is not
             // counted.
-            attrib.VertexCount += values.Length / components;
+            attrib.VertexCount += values.Length / attrib.Components;
         }
 
         public void AddUShorts(string semantic, bool normalize, params ushort[] values)
@@ -275,7 +275,7 @@ namespace Lorsara.Frontend4.Utils
                 attrib.StreamWriter.Write(f);
             }
 
-            attrib.VertexCount += values.Length / components;
+            attrib.VertexCount += values.Length / attrib.Components;
         }
 
         public void AddBytes(string semantic, bool normalize, params byte[] values)
@@ -341,7 +341,7 @@ namespace Lorsara.Frontend4.Utils
                 attrib.StreamWriter.Write(f);
             }
 
-            attrib.VertexCount += values.Length / components;
+            attrib.VertexCount += values.Length / attrib.Components;
         }
 
         public void AddSBytes(string semantic, bool normalize, params sbyte[] values)
@@ -408,7 +408,7 @@ namespace Lorsara.Frontend4.Utils
                 attrib.StreamWriter.Write(f);
             }
 
-            attrib.VertexCount += values.Length / components;
+            attrib.VertexCount += values.Length / attrib.Components;
         }
 
         /// <summary>
@@ -447,9 +447,11 @@ namespace Lorsara.Frontend4.Utils
                         vertices [key].BufferIndex = bufferIndex;
                         bufferIndex++;
 
-                        // The first attribute sets the count, and every later one must match it.
-                        // Instance attributes are checked too, so they need the same count as
-                        // per-vertex data.
+                        // The first per-vertex attribute sets the count, and every later one must
+                        // match it. Instance attributes hold one entry per instance and are not
+                        // counted.
+                        if (vertices [key].InstanceAttribute)
+                            continue;
                         if (drawable.VertexCount != 0 && drawable.VertexCount != vertices [key].VertexCount)
                             throw new Exception ("Vertex count mismatch between attributes in SimpleDraw");
                         drawable.VertexCount = vertices [key].VertexCount;

@@ -124,6 +124,13 @@ namespace Lorsara.Tests
 			mismatched.Add(2, "POSITION", 1, 2, 3, 4);
 			mismatched.Add(2, "TEXCOORD", 1, 2);
 			Assert.Contains("mismatch", Assert.Throws<Exception>(() => mismatched.DrawCall).Message);
+
+			// An instance attribute holds one entry per instance and leaves the vertex count alone.
+			var instanced = new SimpleDraw(PrimitiveType.Triangles, "Blit.hlsl", Shaders.Vertex | Shaders.Pixel);
+			instanced.Add(4, "OFFSET", 1, 2, 3, 4);
+			instanced.SetInstanceAttribute("OFFSET", 1);
+			instanced.Add(2, "POSITION", 0, 0, 1, 0, 1, 1);
+			Assert.Equal(3, instanced.DrawCall.VertexCount);
 		}
 
 		[Fact]
@@ -145,6 +152,9 @@ namespace Lorsara.Tests
 			output.Blit(tex, "BgBlit.hlsl", 0, 0, 1, 1);
 			Assert.Equal(new[] { 0f, 0, 1, 1 }, Value(Draw2D.GetBlitter("BgBlit.hlsl").DrawCall, "PositionRect"));
 			Assert.Equal(draws + 2, Draws(TestDevice.Device.DefaultRenderTargetView));
+			// The quad's six vertices are two separate triangles.
+			Assert.Equal((int)PrimitiveType.Triangles, N(blitter.DrawCall)->Drawable->PrimitiveType);
+			Assert.Equal(6, N(blitter.DrawCall)->LastCount);
 
 			// 200x100 pixels at (200, 100) of 800x400: a quarter of the screen, from its centre-left.
 			output.BlitPixels(tex.DefaultShaderResourceView, 200, 100, 200, 100, 800, 400, 0, 1, 1, 1);
@@ -220,11 +230,40 @@ namespace Lorsara.Tests
 		}
 
 		[Fact]
+		public void FramebufferLocksEveryBufferOfItsSet()
+		{
+			// Required buffers are counted while their set is locked, so a pooled depth buffer that
+			// another framebuffer requires is not handed out again.
+			var first = Framebuffer.Lock(40, 20, 1, Format.DS_24_8_UInt_Normalize_UInt, Format.RGBA_8_8_8_8_UInt_Normalize);
+			var pooledDepth = first.DepthStencilBuffer;
+			first.Unlock();
+			var requiring = Framebuffer.Lock(pooledDepth, Format.R_32_Float);
+			Assert.Equal(1, pooledDepth.LockCount);
+			var other = Framebuffer.Lock(40, 20, 1, Format.DS_24_8_UInt_Normalize_UInt, Format.RGBA_8_8_8_8_UInt_Normalize);
+			Assert.NotSame(pooledDepth, other.DepthStencilBuffer);
+			other.Unlock();
+			requiring.Unlock();
+			Assert.Equal(0, pooledDepth.LockCount);
+			var ownColor = new Framebuffer.ColorBuffer(40, 20, 1, Format.R_32_Float);
+			Framebuffer.Lock(pooledDepth, ownColor).Unlock();
+			Assert.Equal(0, ownColor.LockCount);
+
+			// A set made without depth does not serve a framebuffer that asks for one.
+			Framebuffer.Lock(40, 21, 1, Format.Unknown, Format.RGBA_8_8_8_8_UInt_Normalize).Unlock();
+			var withDepth = Framebuffer.Lock(40, 21, 1, Format.DS_24_8_UInt_Normalize_UInt, Format.RGBA_8_8_8_8_UInt_Normalize);
+			Assert.NotNull(withDepth.DepthStencilBuffer);
+			withDepth.Unlock();
+
+			// Many sizes over time, each unlocked, never reach the limit.
+			for (int i = 0; i < 150; i++)
+				Framebuffer.Lock(8 + i, 8, 1, Format.Unknown, Format.R_32_Float).Unlock();
+		}
+
+		[Fact]
 		public void FramebufferGuardsAgainstForgottenUnlocks()
 		{
 			var field = typeof(Framebuffer).GetField("bufferSets", BindingFlags.NonPublic | BindingFlags.Static);
 			var sets = (List<Framebuffer.BufferSet>)field.GetValue(null);
-			int before = sets.Count;
 			var locked = new List<Framebuffer>();
 			try
 			{
@@ -234,11 +273,12 @@ namespace Lorsara.Tests
 				}));
 				Assert.Contains("forget to unlock", error.Message);
 				Assert.Equal(101, sets.Count);
+				// The framebuffer that went past the limit is left unlocked.
+				Assert.Equal(0, sets[100].ColorBuffers[0].LockCount);
 			}
 			finally
 			{
 				foreach (var f in locked) f.Unlock();
-				sets.RemoveRange(before, sets.Count - before);
 			}
 		}
 	}
