@@ -168,7 +168,7 @@ namespace Lorsara.TG11
 		}
 
 		/// <summary>
-		/// The normal matrix is the inverse transpose of the view matrix. Culling is set to Both
+		/// The normal matrix is the inverse transpose of the view matrix. Culling is turned off
 		/// here, replacing the cull mode set in the constructor.
 		/// </summary>
 		void drawIt(DrawCall dc, DrawOutput output, double time)
@@ -184,7 +184,7 @@ namespace Lorsara.TG11
 			dc.Set("Time"			, (float)time);
 			dc.Set("CamPosition"	, Demo.Camera.Position);
 
-			dc.CullFace = PolygonFace.Both;
+			dc.CullFace = PolygonFace.None;
 			dc.Draw();
     	}
 

@@ -107,7 +107,7 @@ namespace Lorsara.TG11 {
 				Quaternion.Slerp(ref d1.Right.Rotation, ref d2.Left.Rotation, u, out v.Rotation);
 				v.Fov = d1.Right.Fov + (d2.Left.Fov - d1.Right.Fov) * u;
 			} else {
-				v = d1.Left;
+				v = d1.Right;
 			}
 		}
 

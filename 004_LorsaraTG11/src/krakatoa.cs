@@ -73,7 +73,7 @@ namespace Lorsara.TG11
 		bool lastPosGot;
 		public void Update() {
 
-			var t =  Demo.Time * 0.32 + Demo.GetFloat("SplineTimeOffset") + Demo.GetFloat("FyFaenDuErFeit");
+			var t =  DemoTime * 0.32 + Demo.GetFloat("SplineTimeOffset") + Demo.GetFloat("FyFaenDuErFeit");
 			var p = new Vector3((float)(System.Math.Sin(t * 0.47) + System.Math.Cos(t * 0.8)) * 200, (float)System.Math.Sin(t * 0.6) * 400, (float)(System.Math.Cos(t * 0.5) - System.Math.Cos(t * 0.3)) * 200);
 			
 			// On the first step lastpos equals p, so the displacement is zero and each emitter

@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
+using Lorsara.Frontend4;
 using Lorsara.Frontend4.Utils;
 using Lorsara.Frontend4.VecMath;
 using Lorsara.TG11;
@@ -51,8 +52,11 @@ namespace Lorsara.Tests
 			Assert.Equal(14833, p.CubeCount);
 			Assert.Equal(CubeRenderer.MaxLightCount, p.LightCount);
 			// Every light's position and colour reach the flares.
-			var flares = (SimpleDraw)typeof(CubeRenderer).GetField("lightFlares", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(p);
-			Assert.Equal(p.LightCount, flares.DrawCall.VertexCount);
+			Func<string, SimpleDraw> draw = name => (SimpleDraw)typeof(CubeRenderer).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(p);
+			Assert.Equal(p.LightCount, draw("lightFlares").DrawCall.VertexCount);
+			// The deferred and occlusion passes leave the cubes' faces to be rasterised.
+			Assert.Equal(PolygonFace.None, draw("cubesDeferred").DrawCall.CullFace);
+			Assert.Equal(PolygonFace.None, draw("cubesAOV").DrawCall.CullFace);
 			double angle = Demo.Time * Demo.GetFloat("TwistSpeed");
 			Near((float)Math.Sin(angle * 0.13) * 170f, p.LightPositions[0]);
 		}
@@ -146,12 +150,13 @@ namespace Lorsara.Tests
 			Assert.Equal(Quaternion.Identity, empty.Rotation);
 
 			Func<float, DemoCameraValue> at = x => new DemoCameraValue { Position = new Vector3(x, 0, 0), Rotation = Quaternion.RotationAxis(new Vector3(0, 0, 1), x / 100), Fov = x };
-			spline.AddKey(0, new DemoCameraData(at(0), InterpMode.Step));
+			spline.AddKey(0, new DemoCameraData(at(0), InterpMode.Step) { Right = at(5) });
 			spline.AddKey(10, new DemoCameraData(at(10), InterpMode.Linear));
 			spline.AddKey(20, new DemoCameraData(at(30), InterpMode.CatmullRom));
 			spline.AddKey(30, new DemoCameraData(at(60), InterpMode.Linear));
 
-			Assert.Equal(0f, spline.Sample(5).Position.X);
+			// A step key jumps to its outgoing value and holds it through the segment.
+			Assert.Equal(5f, spline.Sample(5).Position.X);
 			var linear = spline.Sample(15);
 			Assert.Equal(20f, linear.Position.X);
 			Assert.Equal(20f, linear.Fov);
