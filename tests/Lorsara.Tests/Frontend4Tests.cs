@@ -178,6 +178,8 @@ namespace Lorsara.Tests
 		[Fact]
 		public void SolidFromMeshIsPickedByRays()
 		{
+			// 16-bit indices run up to 65535.
+			Assert.Equal(new[] { 40000, 1 }, SolidHelpers.ShortsToTriangles(new byte[] { 0x40, 0x9C, 1, 0 }, 2));
 			foreach (var indexSize in new[] { 2, 4 })
 			{
 				var mesh = Loader.LoadPsm(new PsgWriter("PSM", 1).Mesh(Tetra, TetraIndices, indexSize).Done());
@@ -230,6 +232,10 @@ namespace Lorsara.Tests
 			timer.Reset();
 			timer.Update();
 			Assert.InRange(timer.Time, 0, 0.015);
+			// It keeps running after a reset.
+			System.Threading.Thread.Sleep(20);
+			timer.Update();
+			Assert.InRange(timer.Interval, 0.015, 5);
 
 			var fps = new FpsCounter(1.0);
 			Assert.Equal(-1.0, fps.Fps);

@@ -21,7 +21,7 @@ namespace Lorsara.Frontend4.Utils
 		public static bool IsToggled(Keys key)
 		{
 			// The low-order bit is the toggle state, as for Caps Lock; it flips on each press.
-			return (GetKeyState((int)key) & 0x00FF) != 0;
+			return (GetKeyState((int)key) & 0x0001) != 0;
 		}
 	}
 }

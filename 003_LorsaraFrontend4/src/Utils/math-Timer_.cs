@@ -16,7 +16,7 @@ namespace Lorsara.Frontend4.Utils
 		
 		public void Reset()
 		{
-			watch.Reset ();
+			watch.Restart ();
 			lt = 0.0;
 		}
 		

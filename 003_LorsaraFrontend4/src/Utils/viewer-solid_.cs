@@ -55,14 +55,14 @@ namespace Lorsara.Frontend4.Utils
 		}
 		
 		/// <summary>
-		/// Indices are read as signed shorts, so values above 32767 come out negative.
+		/// Indices are read as unsigned shorts, from 0 to 65535.
 		/// </summary>
 		public unsafe static int[] ShortsToTriangles (byte[] data, uint count)
 		{
 			// count is the number of indices, not triangles.
 			int[] triangles = new int[count];
 			fixed(byte *bytes = data) {
-				short *ib = (short*)bytes;
+				ushort *ib = (ushort*)bytes;
 				
 				for (int idx = 0; idx < count; idx++)
 					triangles[idx] = ib[idx];
