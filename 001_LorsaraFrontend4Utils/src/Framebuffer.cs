@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Frontend = Lorsara.Frontend4;
 
 
 namespace Lorsara.Frontend4.Utils
@@ -85,21 +84,21 @@ namespace Lorsara.Frontend4.Utils
                 {
                     case Format.DS_24_8_UInt_Normalize_UInt:
                         internalTexFormat = Format.RG_24_8_Typeless;
-                        srvResFormat = Format.DS_24_8_UInt_Normalize_UInt;
-                        dsvResFormat = Format.RX_24_8_UInt_Normalize_Typeless;
+                        dsvResFormat = Format.DS_24_8_UInt_Normalize_UInt;
+                        srvResFormat = Format.RX_24_8_UInt_Normalize_Typeless;
                         break;
                     case Format.DSX_32_8_24_Float_UInt_Typeless:
                         internalTexFormat = Format.RGX_32_8_24_Typeless;
-                        srvResFormat = Format.DSX_32_8_24_Float_UInt_Typeless;
-                        dsvResFormat = Format.RXX_32_8_24_Float_Typeless;
+                        dsvResFormat = Format.DSX_32_8_24_Float_UInt_Typeless;
+                        srvResFormat = Format.RXX_32_8_24_Float_Typeless;
                         break;
                     default:
                         throw new Exception("Framebuffer error: unsupported depthStencilFormat");
                 }
 
                 Texture = new Texture2D(Resources.Device, BindFlag.ShaderResource | BindFlag.DepthStencil, internalTexFormat, width, height, 1);                                             
-                DepthStencilView = Texture.CreateDepthStencilView(0, srvResFormat);
-                ShaderResourceView = Texture.CreateShaderResourceView(0, 1, dsvResFormat);
+                DepthStencilView = Texture.CreateDepthStencilView(0, dsvResFormat);
+                ShaderResourceView = Texture.CreateShaderResourceView(0, 1, srvResFormat);
             }
         }
 
@@ -185,8 +184,8 @@ namespace Lorsara.Frontend4.Utils
             {
                 if (deviceDepthBuffer == null)
                 {
-                    var rtv = Resources.Device.DefaultDepthStencilView;                    
-                    deviceDepthBuffer = new DepthBuffer(rtv.Size.Width, rtv.Size.Height, rtv.MultiSamples, rtv.Format, rtv);                    
+                    var dsv = Resources.Device.DefaultDepthStencilView;                    
+                    deviceDepthBuffer = new DepthBuffer(dsv.Size.Width, dsv.Size.Height, dsv.MultiSamples, dsv.Format, dsv);                    
                 }
                 return deviceDepthBuffer;
             }

@@ -71,7 +71,7 @@ namespace Lorsara.Frontend4.Utils
 
             for (int b = 0; b < mesh.VertexBuffers.Length; b++)
             {
-                drawable.SetVertexBuffer(b,  Lorsara.Frontend4.DeviceBuffer.CreateWithData<byte>(Resources.Device, Frontend4.BindFlag.Vertex, Frontend4.Usage.Immutable, mesh.VertexBuffers[b].Data), (int) mesh.VertexBuffers[b].Stride);
+                drawable.SetVertexBuffer(b,  DeviceBuffer.CreateWithData<byte>(Resources.Device, BindFlag.Vertex, Usage.Immutable, mesh.VertexBuffers[b].Data), (int) mesh.VertexBuffers[b].Stride);
             }
 
             drawable.VertexCount = (int) mesh.VertexCount;
@@ -81,7 +81,7 @@ namespace Lorsara.Frontend4.Utils
             {
                 // Index size is derived from the data length, e.g. 600 bytes for 300 indices gives
                 // 2-byte indices.
-                drawable.SetIndexBuffer(Lorsara.Frontend4.DeviceBuffer.CreateWithData<byte>(Resources.Device, Frontend4.BindFlag.Index, Frontend4.Usage.Immutable, mesh.IndexBuffer.Data), mesh.IndexBuffer.Data.Length/ ((int)mesh.IndexCount));
+                drawable.SetIndexBuffer(DeviceBuffer.CreateWithData<byte>(Resources.Device, BindFlag.Index, Usage.Immutable, mesh.IndexBuffer.Data), mesh.IndexBuffer.Data.Length / (int)mesh.IndexCount);
                 drawable.IndexCount = (int)mesh.IndexCount;
             }
 

@@ -77,7 +77,7 @@ namespace Lorsara.Frontend4.Utils
             // the buffer.
             attrib.Stream.Seek(0, System.IO.SeekOrigin.Begin);
             for (int i = 0; i < valueCount; i++)
-                attrib.StreamWriter.Write((float)values[i]);
+                attrib.StreamWriter.Write(values[i]);
             // VertexCount is added to, not reset, so after an update it no longer matches the draw
             // call; the draw call's own count is set separately below.
             attrib.VertexCount += valueCount / attrib.Components;
@@ -129,8 +129,7 @@ namespace Lorsara.Frontend4.Utils
 
             foreach (float f in values)
             {
-                var val = (float)f;
-                attrib.StreamWriter.Write((float)val);
+                attrib.StreamWriter.Write(f);
             }
 
             // Counts whole vertices only. A partial vertex is still written to the stream, which
@@ -440,7 +439,7 @@ namespace Lorsara.Frontend4.Utils
                         // GetBuffer returns the whole internal array of the MemoryStream, which
                         // can be longer than what was written, so the device buffer may carry
                         // unused trailing bytes.
-                        vertices [key].Buffer = DeviceBuffer.CreateWithData (Resources.Device, BindFlag.Vertex, Usage.Default, (vertices [key].StreamWriter.BaseStream as MemoryStream).GetBuffer ());
+                        vertices [key].Buffer = DeviceBuffer.CreateWithData (Resources.Device, BindFlag.Vertex, Usage.Default, vertices [key].Stream.GetBuffer ());
                         drawable.SetVertexBuffer (bufferIndex, vertices [key].Buffer, (int)vertices [key].Format.SizeInBytes ());
                         // Each semantic gets its own buffer slot. Its index is kept here and also
                         // passed to the layout above.
