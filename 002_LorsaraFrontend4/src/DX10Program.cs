@@ -4,11 +4,6 @@ using Frontend4;
 namespace Lorsara.Frontend4 {
 	public partial class DX10Program : Program, IDisposable {
 
-		#region IDisposable implementation
-
-		/// <summary>
-		/// Release runs through Dispose(true); finalization is then suppressed for this object.
-		/// </summary>
 		unsafe DX10Program(global::Frontend4.Program* program) {
 			_Program = program;
 		}
@@ -20,11 +15,16 @@ namespace Lorsara.Frontend4 {
 			return new DX10Program(global::Frontend4.Program.CreateFromFile(device._Device, fileName, (int)shaders));
 		}
 
+		#region IDisposable implementation
+
 		protected virtual unsafe void Dispose(bool disposing) {
 			global::Frontend4.Program.Release(_Program);
 			_Program = null;
 		}
 
+		/// <summary>
+		/// Release runs through Dispose(true); finalization is then suppressed for this object.
+		/// </summary>
 		public void Dispose() {
 			Dispose(true);
 			GC.SuppressFinalize(this);

@@ -78,12 +78,12 @@ namespace Lorsara.Frontend4.Psg
 			var parameter = parameters[index];
 			switch (type)
 			{
-				case Psg.ValueType.Float: if (parameter is Param<float>) return parameter; break;
-				case Psg.ValueType.Vector2: if (parameter is Param<Vector2>) return parameter; break;
-				case Psg.ValueType.Vector3: if (parameter is Param<Vector3>) return parameter; break;
-				case Psg.ValueType.Vector4: if (parameter is Param<Vector4>) return parameter; break;
-				case Psg.ValueType.Matrix4: if (parameter is Param<Matrix4>) return parameter; break;
-				case Psg.ValueType.String: if (parameter is Param<string>) return parameter; break;
+				case ValueType.Float: if (parameter is Param<float>) return parameter; break;
+				case ValueType.Vector2: if (parameter is Param<Vector2>) return parameter; break;
+				case ValueType.Vector3: if (parameter is Param<Vector3>) return parameter; break;
+				case ValueType.Vector4: if (parameter is Param<Vector4>) return parameter; break;
+				case ValueType.Matrix4: if (parameter is Param<Matrix4>) return parameter; break;
+				case ValueType.String: if (parameter is Param<string>) return parameter; break;
 			}
 			throw new Exception("Parameter didn't have expected type (" + type + ")");
 		}

@@ -238,7 +238,7 @@ namespace Lorsara.Frontend4.Psg
 
 		public static float Saturate(this float f)
 		{
-			return Math.Max(0f, Math.Min(1f, (float)f));
+			return Math.Max(0f, Math.Min(1f, f));
 		}
 	}
 
