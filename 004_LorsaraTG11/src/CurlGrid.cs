@@ -59,7 +59,7 @@ namespace Lorsara.TG11
 
 			r = new float[grid.GetLength(0) * grid.GetLength(1) * grid.GetLength(2)];
 			for (int i = 0; i < r.Length; i++) {
-				r[i] = RandomHelpers.NextFloat(Part.Rand);
+				r[i] = Part.Rand.NextFloat();
 			}
 
 			// The warm-up runs with mesh force 0 and curl force 100, so the logo starts scattered
@@ -87,13 +87,13 @@ namespace Lorsara.TG11
 
 			for (int i = 0; i < particles.Count; i++) {
 				var curl = curlForce * 0.2f * Curl.GetWrap(
-					(int)(((particles[i].X*2 + xphase))), 
-					(int)(((particles[i].Y*2 + yphase))), 
-					(int)(((particles[i].Z*2 + zphase)))
+					(int)(particles[i].X*2 + xphase),
+					(int)(particles[i].Y*2 + yphase),
+					(int)(particles[i].Z*2 + zphase)
 				);
 
-				var localred = Vector3.Transform(mesh[i], meshspin);
-				var attr = (localred - particles[i]);
+				var target = Vector3.Transform(mesh[i], meshspin);
+				var attr = target - particles[i];
 				curl += Vector3.Normalize(attr) * meshForce;
 
 				velocities[i] += curl;
@@ -103,8 +103,7 @@ namespace Lorsara.TG11
 				// overshooting.
 				if (meshForce > 0) {
 					var next = attr - (velocities[i] * 0.00018f);
-					var current = attr;
-					if (next.Length() * 1.0f > current.Length()) {
+					if (next.Length() > attr.Length()) {
 						velocities[i] = attr * meshForce;
 					}
 				}
@@ -160,7 +159,7 @@ namespace Lorsara.TG11
 
 			int colorSet = System.Math.Max(-1, System.Math.Min(CubeRenderer.colors.Length-1, (int)Demo.GetFloat("Colors")));
 			for (int i = 0; i < MaxLightCount; i++) {
-				float sineOffset = (i * 2);
+				float sineOffset = i * 2;
 
 				LightPositions[i * 3 + 0] = (float)System.Math.Sin(Time * 0.13 + sineOffset * 0.545) * 125;
 				LightPositions[i * 3 + 1] = (float)System.Math.Cos(Time * 0.16 + sineOffset * 0.654) * 125;
@@ -168,9 +167,9 @@ namespace Lorsara.TG11
 				LightColorSizes[i * 4 + 3] = (90 + (float)System.Math.Sin(Time * 0.4 + sineOffset) * 35) * 1.25f;
 
 				if (colorSet >= 0) {
-					LightColorSizes[i * 4 + 0] = colors[colorSet][(i) % colors[colorSet].Length].X;
-					LightColorSizes[i * 4 + 1] = colors[colorSet][(i) % colors[colorSet].Length].Y;
-					LightColorSizes[i * 4 + 2] = colors[colorSet][(i) % colors[colorSet].Length].Z;
+					LightColorSizes[i * 4 + 0] = colors[colorSet][i % colors[colorSet].Length].X;
+					LightColorSizes[i * 4 + 1] = colors[colorSet][i % colors[colorSet].Length].Y;
+					LightColorSizes[i * 4 + 2] = colors[colorSet][i % colors[colorSet].Length].Z;
 				} else {
 					LightColorSizes[i * 4 + 0] = 0.6f - (float)System.Math.Sin(i * 0.3) * 0.41f;
 					LightColorSizes[i * 4 + 1] = 0.3f - (float)System.Math.Sin(i * 0.31) * 0.11f;

@@ -175,13 +175,13 @@ namespace Lorsara.TG11 {
 				GenerateCurl(curl);
 
 				using(var s = new FileStream("data/curl.dat", FileMode.Create)) {
-					var r = new BinaryWriter(s);
+					var w = new BinaryWriter(s);
 					for(int zz = 0; zz < curl.GetLength(2); ++zz) {
 						for(int yy = 0; yy < curl.GetLength(1); ++yy) {
 							for(int xx = 0; xx < curl.GetLength(0); ++xx) {
-								r.Write(curl[xx, yy, zz].X);
-								r.Write(curl[xx, yy, zz].Y);
-								r.Write(curl[xx, yy, zz].Z);
+								w.Write(curl[xx, yy, zz].X);
+								w.Write(curl[xx, yy, zz].Y);
+								w.Write(curl[xx, yy, zz].Z);
 							}
 						}
 					}
@@ -201,8 +201,8 @@ namespace Lorsara.TG11 {
 		List<float> random = new List<float>();
 
 		public CurlNoise() : base("PelmelixDeferred.hlsl", "PelmelixAOV.hlsl") {
-			mesh[0] = ParticleHelpers.CreateParticles(Lorsara.Frontend4.Utils.SolidHelpers.GetSolid(Lorsara.Frontend4.Utils.Resources.GetMesh("struct.psm")), 0.05f, 0.05f);
-			mesh[1] = ParticleHelpers.CreateParticles(Lorsara.Frontend4.Utils.SolidHelpers.GetSolid(Lorsara.Frontend4.Utils.Resources.GetMesh("struct.psm")), 0.05f, 0.05f);
+			mesh[0] = Resources.GetMesh("struct.psm").GetSolid().CreateParticles(0.05f, 0.05f);
+			mesh[1] = Resources.GetMesh("struct.psm").GetSolid().CreateParticles(0.05f, 0.05f);
 			
 			// Both particle sets are cut down to the same count, because Update pairs particle pi
 			// with mesh[sel][pi].

@@ -186,10 +186,10 @@ namespace Lorsara.TG11
                     Window.FormBorderStyle = FormBorderStyle.None;
                     // In fullscreen the aspect comes from the monitor aspect chosen in the dialog,
                     // not from the pixel size, because the display mode may stretch pixels.
-                    MonitorAspect = (float)ConfigDialog.Aspects[cd.AspectComboBox.SelectedIndex].Width / (float)ConfigDialog.Aspects[cd.AspectComboBox.SelectedIndex].Height;
+                    MonitorAspect = (float)ConfigDialog.Aspects[cd.AspectComboBox.SelectedIndex].Width / ConfigDialog.Aspects[cd.AspectComboBox.SelectedIndex].Height;
                 }
                 else
-                    MonitorAspect = (float)WindowResolution.Width / (float)WindowResolution.Height;
+                    MonitorAspect = (float)WindowResolution.Width / WindowResolution.Height;
 
                 Device = new Lorsara.Frontend4.Device(Window.Handle, Fullscreen, Frequency, MultiSamples, 1);
                 Window.FormClosed += new FormClosedEventHandler(formClosed);
@@ -199,7 +199,7 @@ namespace Lorsara.TG11
                 Window.Show();
 
                 // Ratio scales the drawn area so the demo keeps its 16:9 look. With a 4:3 monitor,
-                // Y is 0.75/1.778 = 0.75, which gives letterbox bars above and below.
+                // Y is 1.333/1.778 = 0.75, which gives letterbox bars above and below.
                 Ratio = new VM.Vector2(1.0f, MonitorAspect / DemoAspect);
 
                 // If the monitor is wider than the demo, X is shrunk instead and Y is held at 1,
@@ -226,7 +226,7 @@ namespace Lorsara.TG11
 
                 Load();
 
-                Bass.Init(1, 44100, 0u, Window.Handle, new IntPtr(0));
+                Bass.Init(1, 44100, 0u, Window.Handle, IntPtr.Zero);
                 MusicStream = Bass.LoadStream(MusicFile, 0, 0, 0u);
                 MusicStream.Play(true);
 
@@ -245,15 +245,14 @@ namespace Lorsara.TG11
                         realLastTime = realTime;
                         // Wall-clock seconds from the stopwatch; only the frame-rate counter and
                         // DeltaTime use this.
-                        realTime = (double)timer.ElapsedTicks / (double)System.Diagnostics.Stopwatch.Frequency;
+                        realTime = (double)timer.ElapsedTicks / System.Diagnostics.Stopwatch.Frequency;
                         // Animation time follows the music position, so seeking the stream moves
                         // every track and the visuals stay in step with the audio.
                         Time = MusicStream.GetTime();
                         DeltaTime = Time - LastTime;
-                        double newTime = realTime;
                         // This overwrites the music-based delta just above, so DeltaTime is real
                         // elapsed time, not music time.
-                        DeltaTime = newTime - realLastTime;
+                        DeltaTime = realTime - realLastTime;
                         Camera.ZFar = GetFloat("ZFar");
                         Camera.ZNear = GetFloat("ZNear");
                         UpdateCamera();
@@ -267,15 +266,15 @@ namespace Lorsara.TG11
                         frameCount++;
                         // The title text is refreshed at most about once a second. The leak rate
                         // is the change in managed heap bytes since the last refresh.
-                        if (newTime - lastFpsUpdate > 1.0)
+                        if (realTime - lastFpsUpdate > 1.0)
                         {
-                            double fps = (double)(frameCount) / (newTime - lastFpsUpdate);
+                            double fps = frameCount / (realTime - lastFpsUpdate);
 
                             long mem = GC.GetTotalMemory(false);
                             Window.Text = "FPS: " + fps.ToString("0.0") + " (" + (1000.0 / fps).ToString("0.0") + "ms), Mem used: " + mem + ", Mem leak rate: " + (mem - lastMem);
                             lastMem = mem;
 
-                            lastFpsUpdate = newTime;
+                            lastFpsUpdate = realTime;
                             frameCount = 0;
 
                         }
@@ -286,7 +285,7 @@ namespace Lorsara.TG11
                     }
                     catch (Exception ex)
                     {
-                        System.Windows.Forms.MessageBox.Show(ex.Message + "\n\n" + ex.StackTrace.ToString(), "Exception", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
+                        MessageBox.Show(ex.Message + "\n\n" + ex.StackTrace, "Exception", MessageBoxButtons.OK, MessageBoxIcon.Error);
                         // Any error inside a frame stops the demo after showing it, instead of
                         // rethrowing on every later frame.
                         Running = false;
@@ -296,7 +295,7 @@ namespace Lorsara.TG11
             }
             catch (Exception ex)
             {
-                System.Windows.Forms.MessageBox.Show(ex.Message + "\n\n" + ex.StackTrace.ToString(), "Exception", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
+                MessageBox.Show(ex.Message + "\n\n" + ex.StackTrace, "Exception", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
 
@@ -330,7 +329,7 @@ namespace Lorsara.TG11
         static public void SetRow(int row)
         {
             // Rows before zero clamp to the start of the stream.
-            Time = (double)row / RowsPerSecond;
+            Time = row / RowsPerSecond;
             if (Time < 0.0)
                 Time = 0.0;
             MusicStream.SetTime(Time);
@@ -345,8 +344,7 @@ namespace Lorsara.TG11
         {
             // Tracks are sampled at the fractional row, so interpolation between keys happens
             // here.
-            float f = Rocket.GetTrack(trackName).GetValue((double)Time * RowsPerSecond);
-            return f;
+            return Rocket.GetTrack(trackName).GetValue(Time * RowsPerSecond);
         }
     }
 

@@ -120,12 +120,12 @@ namespace Lorsara.TG11 {
 			try {
 				using(var s = new FileStream("data/sync/" + ID + ".scam", FileMode.Open)) {
 					var r = new BinaryReader(s);
-					int v = r.ReadInt32();
+					int count = r.ReadInt32();
 	
 					// Keys are cleared only after the file has opened and the count has been read,
 					// so a missing file leaves the current keys as they were.
 					ClearKeys();
-					for(int ii = 0; ii < v; ++ii) {
+					for(int ii = 0; ii < count; ++ii) {
 						var t = r.ReadDouble();
 						DemoCameraData d = new DemoCameraData();
 						d.Mode = (InterpMode)r.ReadInt32();
@@ -153,30 +153,30 @@ namespace Lorsara.TG11 {
 		public void Save() {
 			try {
 				using(var s = new FileStream("data/sync/" + ID + ".scam", FileMode.Create)) {
-					var r = new BinaryWriter(s);
-					r.Write(KeyCount);
+					var w = new BinaryWriter(s);
+					w.Write(KeyCount);
 					for(int ii = 0; ii < KeyCount; ++ii) {
 						var t = GetTime(ii);
-						r.Write((double)t);
+						w.Write(t);
 
 						var d = GetValue(ii);
-						r.Write((int)d.Mode);
-						r.Write((float)d.Left.Position.X);
-						r.Write((float)d.Left.Position.Y);
-						r.Write((float)d.Left.Position.Z);
-						r.Write((float)d.Left.Rotation.X);
-						r.Write((float)d.Left.Rotation.Y);
-						r.Write((float)d.Left.Rotation.Z);
-						r.Write((float)d.Left.Rotation.W);
-						r.Write((float)d.Left.Fov);
-						r.Write((float)d.Right.Position.X);
-						r.Write((float)d.Right.Position.Y);
-						r.Write((float)d.Right.Position.Z);
-						r.Write((float)d.Right.Rotation.X);
-						r.Write((float)d.Right.Rotation.Y);
-						r.Write((float)d.Right.Rotation.Z);
-						r.Write((float)d.Right.Rotation.W);
-						r.Write((float)d.Right.Fov);
+						w.Write((int)d.Mode);
+						w.Write(d.Left.Position.X);
+						w.Write(d.Left.Position.Y);
+						w.Write(d.Left.Position.Z);
+						w.Write(d.Left.Rotation.X);
+						w.Write(d.Left.Rotation.Y);
+						w.Write(d.Left.Rotation.Z);
+						w.Write(d.Left.Rotation.W);
+						w.Write(d.Left.Fov);
+						w.Write(d.Right.Position.X);
+						w.Write(d.Right.Position.Y);
+						w.Write(d.Right.Position.Z);
+						w.Write(d.Right.Rotation.X);
+						w.Write(d.Right.Rotation.Y);
+						w.Write(d.Right.Rotation.Z);
+						w.Write(d.Right.Rotation.W);
+						w.Write(d.Right.Fov);
 					}
 
 				}

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Windows.Forms;
 using Lorsara.Frontend4;
 using VM = Lorsara.Frontend4.VecMath;
-using VecMath = Lorsara.Frontend4.VecMath;
 using U = Lorsara.Frontend4.Utils;
 using Lorsara.Frontend4.Utils;
 using DotRocket;
@@ -27,7 +26,7 @@ namespace Lorsara.TG11
             }
             catch (Exception ex)
             {
-                System.Windows.Forms.MessageBox.Show(ex.Message + "\n\n" + ex.StackTrace.ToString(), "Exception", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
+                MessageBox.Show(ex.Message + "\n\n" + ex.StackTrace, "Exception", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
 
@@ -50,7 +49,7 @@ namespace Lorsara.TG11
             Parts.Add(6, new CurlGrid());
 
             // Clears once at load; parts are responsible for clearing each frame.
-            Demo.Device.DefaultRenderTargetView.Clear(new VecMath.Color4(1, 0, 0, 0));
+            Demo.Device.DefaultRenderTargetView.Clear(new VM.Color4(1, 0, 0, 0));
             Demo.Device.DefaultDepthStencilView.Clear(1, 0);
         }
 

@@ -8,7 +8,7 @@ namespace Lorsara.TG11 {
 	/// off, so it never hides scene geometry.
 	/// </summary>
 	class Skybox : Part {
-		DrawCall dc = ResourceHelpers.CreateDrawCall(ResourceHelpers.GetDrawable(Lorsara.Frontend4.Utils.Resources.GetMesh("sphere.psm")), "skybox.hlsl");
+		DrawCall dc = ResourceHelpers.CreateDrawCall(ResourceHelpers.GetDrawable(Resources.GetMesh("sphere.psm")), "skybox.hlsl");
 
 		float t = 0;
 
@@ -19,7 +19,7 @@ namespace Lorsara.TG11 {
 
 
 		public Skybox() {
-			dc.CullFace = Lorsara.Frontend4.PolygonFace.Front;
+			dc.CullFace = PolygonFace.Front;
 			dc.DepthTestEnabled = false;
 		}
 
@@ -29,7 +29,7 @@ namespace Lorsara.TG11 {
 
 			dc.Set("CameraPosition", Demo.Camera.Position);
 			dc.Set("ViewProj", Demo.Camera.ViewProjection);
-			dc.Set("Time", (float)t);
+			dc.Set("Time", t);
 			dc.Set("Scale", new Vector2(Demo.GetFloat("GridSX"), Demo.GetFloat("GridSY")));
 			dc.Set("Bias", new Vector2(Demo.GetFloat("GridBX"), Demo.GetFloat("GridBY")));
 			dc.Set("GridAl", Demo.GetFloat("GridAl"));

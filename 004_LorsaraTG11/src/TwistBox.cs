@@ -12,7 +12,7 @@ namespace Lorsara.TG11
         public TwistBox()
             : base("TwistBoxDeferred.hlsl", "TwistBoxAOV.hlsl")
         {
-            const int CUBE_CUNT = 30;
+            const int CUBE_COUNT = 30;
             const float CUBE_SCALE = 2f;
             const float CUBE_SPACING = 8f;
 
@@ -20,22 +20,22 @@ namespace Lorsara.TG11
             var q = 0;
 
             CubeCount = 0;
-            for (int x = 0; x < CUBE_CUNT; x++)
-                for (int y = 0; y < CUBE_CUNT; y++)
-                    for (int z = 0; z < CUBE_CUNT; z++)
+            for (int x = 0; x < CUBE_COUNT; x++)
+                for (int y = 0; y < CUBE_COUNT; y++)
+                    for (int z = 0; z < CUBE_COUNT; z++)
                     {
                         // A cell is kept when any axis is within 3 cells of an edge: |x-15| >= 12
                         // keeps 0 to 3 and 27 to 29. That makes a shell 7 cells thick on the low
                         // side and 6 on the high side.
-                        if (Math.Abs(x - CUBE_CUNT / 2) >= CUBE_CUNT / 2 - 3 ||
-                            Math.Abs(y - CUBE_CUNT / 2) >= CUBE_CUNT / 2 - 3 ||
-                            Math.Abs(z - CUBE_CUNT / 2) >= CUBE_CUNT / 2 - 3)
+                        if (Math.Abs(x - CUBE_COUNT / 2) >= CUBE_COUNT / 2 - 3 ||
+                            Math.Abs(y - CUBE_COUNT / 2) >= CUBE_COUNT / 2 - 3 ||
+                            Math.Abs(z - CUBE_COUNT / 2) >= CUBE_COUNT / 2 - 3)
                         {
                             // Centers the 30-cell grid on the origin: x runs from -120 to 112 in
                             // steps of 8.
-                            CubePositionScale[p++] = x * CUBE_SPACING - CUBE_SPACING * CUBE_CUNT / 2f;
-                            CubePositionScale[p++] = y * CUBE_SPACING - CUBE_SPACING * CUBE_CUNT / 2f;
-                            CubePositionScale[p++] = z * CUBE_SPACING - CUBE_SPACING * CUBE_CUNT / 2f;
+                            CubePositionScale[p++] = x * CUBE_SPACING - CUBE_SPACING * CUBE_COUNT / 2f;
+                            CubePositionScale[p++] = y * CUBE_SPACING - CUBE_SPACING * CUBE_COUNT / 2f;
+                            CubePositionScale[p++] = z * CUBE_SPACING - CUBE_SPACING * CUBE_COUNT / 2f;
                             CubePositionScale[p++] = CUBE_SCALE;
 
                             // A zero-angle rotation, so every cube starts unrotated.

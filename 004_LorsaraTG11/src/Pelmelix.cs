@@ -114,7 +114,7 @@ namespace Lorsara.TG11
 			int colorSet = System.Math.Max(-1, System.Math.Min(CubeRenderer.colors.Length-1, (int)Demo.GetFloat("Colors")));
 			float lightSpeed = Demo.GetFloat("LightSpeed");
 			for (int i = 0; i < MaxLightCount; i++) {
-				float sineOffset = (i * 2);
+				float sineOffset = i * 2;
 				LightColorSizes[i * 4 + 3] = (90 + (float)System.Math.Sin(Time * 0.4 + sineOffset) * 35) * 1.25f;
 
 				LightPositions[i * 3 + 0] = (float)System.Math.Sin(i * 0.3 + lightSpeed * 1.0) * 160;
@@ -122,9 +122,9 @@ namespace Lorsara.TG11
 				LightPositions[i * 3 + 2] = (float)System.Math.Sin(i * 0.5 + lightSpeed * 0.8) * 160;
 
 				if (colorSet >= 0) {
-					LightColorSizes[i * 4 + 0] = colors[colorSet][(i) % colors[colorSet].Length].X;
-					LightColorSizes[i * 4 + 1] = colors[colorSet][(i) % colors[colorSet].Length].Y;
-					LightColorSizes[i * 4 + 2] = colors[colorSet][(i) % colors[colorSet].Length].Z;
+					LightColorSizes[i * 4 + 0] = colors[colorSet][i % colors[colorSet].Length].X;
+					LightColorSizes[i * 4 + 1] = colors[colorSet][i % colors[colorSet].Length].Y;
+					LightColorSizes[i * 4 + 2] = colors[colorSet][i % colors[colorSet].Length].Z;
 				} else {
 					LightColorSizes[i * 4 + 0] = 0.6f - (float)System.Math.Sin(i * 0.3) * 0.41f;
 					LightColorSizes[i * 4 + 1] = 0.3f - (float)System.Math.Sin(i * 0.31) * 0.11f;

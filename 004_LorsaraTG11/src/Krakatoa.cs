@@ -46,22 +46,22 @@ namespace Lorsara.TG11
 		/// is built.
 		/// </summary>
 		private Vector3[] start = new [] {
-			new Vector3(RandomHelpers.NextFloatSigned(Part.Rand), RandomHelpers.NextFloatSigned(Part.Rand), RandomHelpers.NextFloatSigned(Part.Rand)) * 150,
-			new Vector3(RandomHelpers.NextFloatSigned(Part.Rand), RandomHelpers.NextFloatSigned(Part.Rand), RandomHelpers.NextFloatSigned(Part.Rand)) * 150,
-			new Vector3(RandomHelpers.NextFloatSigned(Part.Rand), RandomHelpers.NextFloatSigned(Part.Rand), RandomHelpers.NextFloatSigned(Part.Rand)) * 150,
-			new Vector3(RandomHelpers.NextFloatSigned(Part.Rand), RandomHelpers.NextFloatSigned(Part.Rand), RandomHelpers.NextFloatSigned(Part.Rand)) * 150,
-			new Vector3(RandomHelpers.NextFloatSigned(Part.Rand), RandomHelpers.NextFloatSigned(Part.Rand), RandomHelpers.NextFloatSigned(Part.Rand)) * 150,
-			new Vector3(RandomHelpers.NextFloatSigned(Part.Rand), RandomHelpers.NextFloatSigned(Part.Rand), RandomHelpers.NextFloatSigned(Part.Rand)) * 150,
-			new Vector3(RandomHelpers.NextFloatSigned(Part.Rand), RandomHelpers.NextFloatSigned(Part.Rand), RandomHelpers.NextFloatSigned(Part.Rand)) * 150,
+			new Vector3(Part.Rand.NextFloatSigned(), Part.Rand.NextFloatSigned(), Part.Rand.NextFloatSigned()) * 150,
+			new Vector3(Part.Rand.NextFloatSigned(), Part.Rand.NextFloatSigned(), Part.Rand.NextFloatSigned()) * 150,
+			new Vector3(Part.Rand.NextFloatSigned(), Part.Rand.NextFloatSigned(), Part.Rand.NextFloatSigned()) * 150,
+			new Vector3(Part.Rand.NextFloatSigned(), Part.Rand.NextFloatSigned(), Part.Rand.NextFloatSigned()) * 150,
+			new Vector3(Part.Rand.NextFloatSigned(), Part.Rand.NextFloatSigned(), Part.Rand.NextFloatSigned()) * 150,
+			new Vector3(Part.Rand.NextFloatSigned(), Part.Rand.NextFloatSigned(), Part.Rand.NextFloatSigned()) * 150,
+			new Vector3(Part.Rand.NextFloatSigned(), Part.Rand.NextFloatSigned(), Part.Rand.NextFloatSigned()) * 150,
 		};
 		private Vector3[] pos = new [] {
-			new Vector3(RandomHelpers.NextFloatSigned(Part.Rand), RandomHelpers.NextFloatSigned(Part.Rand), RandomHelpers.NextFloatSigned(Part.Rand)) * 150,
-			new Vector3(RandomHelpers.NextFloatSigned(Part.Rand), RandomHelpers.NextFloatSigned(Part.Rand), RandomHelpers.NextFloatSigned(Part.Rand)) * 150,
-			new Vector3(RandomHelpers.NextFloatSigned(Part.Rand), RandomHelpers.NextFloatSigned(Part.Rand), RandomHelpers.NextFloatSigned(Part.Rand)) * 150,
-			new Vector3(RandomHelpers.NextFloatSigned(Part.Rand), RandomHelpers.NextFloatSigned(Part.Rand), RandomHelpers.NextFloatSigned(Part.Rand)) * 150,
-			new Vector3(RandomHelpers.NextFloatSigned(Part.Rand), RandomHelpers.NextFloatSigned(Part.Rand), RandomHelpers.NextFloatSigned(Part.Rand)) * 150,
-			new Vector3(RandomHelpers.NextFloatSigned(Part.Rand), RandomHelpers.NextFloatSigned(Part.Rand), RandomHelpers.NextFloatSigned(Part.Rand)) * 150,
-			new Vector3(RandomHelpers.NextFloatSigned(Part.Rand), RandomHelpers.NextFloatSigned(Part.Rand), RandomHelpers.NextFloatSigned(Part.Rand)) * 150,
+			new Vector3(Part.Rand.NextFloatSigned(), Part.Rand.NextFloatSigned(), Part.Rand.NextFloatSigned()) * 150,
+			new Vector3(Part.Rand.NextFloatSigned(), Part.Rand.NextFloatSigned(), Part.Rand.NextFloatSigned()) * 150,
+			new Vector3(Part.Rand.NextFloatSigned(), Part.Rand.NextFloatSigned(), Part.Rand.NextFloatSigned()) * 150,
+			new Vector3(Part.Rand.NextFloatSigned(), Part.Rand.NextFloatSigned(), Part.Rand.NextFloatSigned()) * 150,
+			new Vector3(Part.Rand.NextFloatSigned(), Part.Rand.NextFloatSigned(), Part.Rand.NextFloatSigned()) * 150,
+			new Vector3(Part.Rand.NextFloatSigned(), Part.Rand.NextFloatSigned(), Part.Rand.NextFloatSigned()) * 150,
+			new Vector3(Part.Rand.NextFloatSigned(), Part.Rand.NextFloatSigned(), Part.Rand.NextFloatSigned()) * 150,
 		};
 
 		
@@ -117,12 +117,12 @@ namespace Lorsara.TG11
 				// example, a displacement of 0.5 gives 5. Seven emitters give at most 112 per
 				// step.
 				for (int i = 0; i < System.Math.Max(1, System.Math.Min(16, (int)(disp * 10))); i++) {
-					var dir = Vector3.Normalize(new Vector3(RandomHelpers.NextFloatSigned(Part.Rand), RandomHelpers.NextFloatSigned(Part.Rand), RandomHelpers.NextFloatSigned(Part.Rand)));
-					float speed = RandomHelpers.NextFloat(Part.Rand) * 0.8f + 0.2f;
+					var dir = Vector3.Normalize(new Vector3(Part.Rand.NextFloatSigned(), Part.Rand.NextFloatSigned(), Part.Rand.NextFloatSigned()));
+					float speed = Part.Rand.NextFloat() * 0.8f + 0.2f;
 					particles[index].Position = pos[j];
 					particles[index].Velocity = dir * speed * 1.6f;
 					particles[index].Position += dir * 7f;
-					particles[index].Age = RandomHelpers.NextFloat(Part.Rand) * 0.21f;
+					particles[index].Age = Part.Rand.NextFloat() * 0.21f;
 					// Speed lies in 0.2..1.0, so size lies in 0.35..0.95. Faster particles are
 					// smaller.
 					particles[index].Size = 1.15f - speed;
@@ -156,7 +156,6 @@ namespace Lorsara.TG11
 					// Adding the x axis keeps the vector nonzero for a particle at rest before
 					// normalising.
 					var dir = Vector3.Normalize(particles[i].Velocity + new Vector3(1,0,0));
-					float speed = particles[i].Velocity.Length();
 					CubeRotations[i * 4 + 0] = dir.X;
 					CubeRotations[i * 4 + 1] = dir.Y;
 					CubeRotations[i * 4 + 2] = dir.Z;
@@ -168,7 +167,7 @@ namespace Lorsara.TG11
 
 			// The first pos.Length lights sit on the emitters.
 			for (int i = 0; i < pos.Length; i++) {
-				float sineOffset = (i * 2);
+				float sineOffset = i * 2;
 				LightPositions[i * 3 + 0] = pos[i].X;
 				LightPositions[i * 3 + 1] = pos[i].Y;
 				LightPositions[i * 3 + 2] = pos[i].Z;
@@ -181,7 +180,7 @@ namespace Lorsara.TG11
 			int colorSet = System.Math.Max(-1, System.Math.Min(CubeRenderer.colors.Length-1, (int)Demo.GetFloat("Colors")));
 			// The remaining lights orbit the camera.
 			for (int i = pos.Length; i < MaxLightCount; i++) {
-				float sineOffset = (i * 2);
+				float sineOffset = i * 2;
 
 				LightPositions[i * 3 + 0] = (float)System.Math.Sin(Time * 0.13 + sineOffset * 0.545) * 125 + Demo.Camera.Position.X;
 				LightPositions[i * 3 + 1] = (float)System.Math.Cos(Time * 0.16 + sineOffset * 0.654) * 125 + Demo.Camera.Position.Y;
@@ -189,9 +188,9 @@ namespace Lorsara.TG11
 				LightColorSizes[i * 4 + 3] = (90 + (float)System.Math.Sin(Time * 0.4 + sineOffset) * 35) * 1.25f;
 
 				if (colorSet >= 0) {
-					LightColorSizes[i * 4 + 0] = colors[colorSet][(i) % colors[colorSet].Length].X;
-					LightColorSizes[i * 4 + 1] = colors[colorSet][(i) % colors[colorSet].Length].Y;
-					LightColorSizes[i * 4 + 2] = colors[colorSet][(i) % colors[colorSet].Length].Z;
+					LightColorSizes[i * 4 + 0] = colors[colorSet][i % colors[colorSet].Length].X;
+					LightColorSizes[i * 4 + 1] = colors[colorSet][i % colors[colorSet].Length].Y;
+					LightColorSizes[i * 4 + 2] = colors[colorSet][i % colors[colorSet].Length].Z;
 				} else {
 					LightColorSizes[i * 4 + 0] = 0.6f - (float)System.Math.Sin(i * 0.3) * 0.41f;
 					LightColorSizes[i * 4 + 1] = 0.3f - (float)System.Math.Sin(i * 0.31) * 0.11f;
