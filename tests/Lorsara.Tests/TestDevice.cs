@@ -9,7 +9,7 @@ using Xunit;
 namespace Lorsara.Tests
 {
 	/// <summary>
-	/// One device for a window, set up as the program does it: started in 004_LorsaraTG11/, the
+	/// One device for a window, set up as the program does it: started in Lorsara.TG11/, the
 	/// demo made and loaded (Resources.Init on "data", every part built).
 	/// </summary>
 	static class TestDevice
@@ -21,7 +21,7 @@ namespace Lorsara.Tests
 		{
 			var dir = AppDomain.CurrentDomain.BaseDirectory;
 			while (!File.Exists(Path.Combine(dir, "Lorsara.sln"))) dir = Path.GetDirectoryName(dir);
-			Environment.CurrentDirectory = Path.Combine(dir, "004_LorsaraTG11");
+			Environment.CurrentDirectory = Path.Combine(dir, "Lorsara.TG11");
 			var window = new Form { ClientSize = new System.Drawing.Size(1280, 720) };
 			Lorsara.TG11.Demo.Device = new Lorsara.Frontend4.Device(window.Handle, false, 60, 1, 1);
 			Demo = new OurDemo();
